@@ -103,7 +103,7 @@ public class ServicePackTests : IDisposable
     static String runForm(out Boolean redWithCloseShowing)
     {
         String log = null;
-        Boolean shown = false;
+        Boolean redWithClose = false;
         Thread thread = new Thread(() =>
         {
             Form form = new AutoServicePackDownloadFromDB("2.0", "1.0", false);
@@ -111,7 +111,7 @@ public class ServicePackTests : IDisposable
             {
                 RichTextBox txt_ScriptLog = (RichTextBox)form.Controls.Find("txt_ScriptLog", true)[0];
                 log = txt_ScriptLog.Text;
-                shown = txt_ScriptLog.ForeColor == Color.Red && !((SplitContainer)form.Controls.Find("spc_Main", true)[0]).Panel2Collapsed;
+                redWithClose = txt_ScriptLog.ForeColor == Color.Red && !((SplitContainer)form.Controls.Find("spc_Main", true)[0]).Panel2Collapsed;
                 ((Button)form.Controls.Find("but_Close", true)[0]).PerformClick();
             };
             Application.Run(form);
@@ -119,7 +119,7 @@ public class ServicePackTests : IDisposable
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         Assert.True(thread.Join(120000), "Close did not end the program");
-        redWithCloseShowing = shown;
+        redWithCloseShowing = redWithClose;
         return log;
     }
 

@@ -73,14 +73,15 @@ namespace SqlServer
         {
             MemoryStream message = new MemoryStream();
             byte[] header;
+            type = 0;
             do
             {
                 header = reader.ReadBytes(8);
-                type = header.Length == 8 ? header[0] : (byte)0;
                 if (header.Length < 8)
                 {
                     return null;
                 }
+                type = header[0];
                 byte[] payload = reader.ReadBytes((header[2] << 8 | header[3]) - 8);
                 message.Write(payload, 0, payload.Length);
             }
@@ -202,22 +203,30 @@ namespace SqlServer
 
         static void writeValue(BinaryWriter answer, byte type, Object value)
         {
-            if (type == 0x26 || type == 0x6D)
+            Boolean plp = type == 0xA5 || type == 0xE7;
+            if (value is DBNull)
             {
-                answer.Write((byte)(value is DBNull ? 0 : 8));
-                if (type == 0x26 && !(value is DBNull))
+                if (plp)
                 {
-                    answer.Write(Convert.ToInt64(value));
+                    answer.Write(ulong.MaxValue);
                 }
-                if (type == 0x6D && !(value is DBNull))
+                else
                 {
-                    answer.Write(Convert.ToDouble(value));
+                    answer.Write((byte)0);
                 }
                 return;
             }
-            if (value is DBNull)
+            if (!plp)
             {
-                answer.Write(ulong.MaxValue);
+                answer.Write((byte)8);
+                if (type == 0x26)
+                {
+                    answer.Write(Convert.ToInt64(value));
+                }
+                else
+                {
+                    answer.Write(Convert.ToDouble(value));
+                }
                 return;
             }
             // PLP: the total length, one chunk, then a zero length that ends it
