@@ -80,8 +80,6 @@ namespace Calleria.ApplyDownloadServicePack
                     return;
                 }
                 writeLog("Started Download " + (_hotSP ? "Hot" : "") + " Service Pack From Database", false);
-                FileStream outStream;
-                BinaryWriter writer;
                 int chunkSize = 100;
                 byte[] buffer = new byte[chunkSize];
                 long startIndex;
@@ -126,7 +124,7 @@ namespace Calleria.ApplyDownloadServicePack
                 sqlConnectionStringBuilder.InitialCatalog = SqlDatabaseName;
                 sqlConnectionStringBuilder.UserID = SqlUserId;
                 sqlConnectionStringBuilder.Password = SqlPassword;
-                sqlConnectionStringBuilder.ConnectTimeout = 0;
+                sqlConnectionStringBuilder.ConnectTimeout = 15;
                 sqlConnectionStringBuilder.PersistSecurityInfo = true;
                 try
                 {
@@ -136,7 +134,7 @@ namespace Calleria.ApplyDownloadServicePack
                 {
                     sqlConnectionStringBuilder.ApplicationName = "SPDOWNLOAD_APP";
                 }
-                SqlConnection sqlConnection = new SqlConnection(sqlConnectionStringBuilder.ConnectionString);
+                using SqlConnection sqlConnection = new SqlConnection(sqlConnectionStringBuilder.ConnectionString);
                 sqlConnection.Open();
                 SqlCommand sqlCommand = null;
                 if (_hotSP)
@@ -149,14 +147,14 @@ namespace Calleria.ApplyDownloadServicePack
                     sqlCommand = new SqlCommand("select aspf_version,aspf_files from auto_service_pack_files with(nolock)", sqlConnection);
                 }
                 sqlCommand.CommandType = CommandType.Text;
-                SqlDataReader sqlDataReader = sqlCommand.ExecuteReader(System.Data.CommandBehavior.SequentialAccess);
+                using SqlDataReader sqlDataReader = sqlCommand.ExecuteReader(System.Data.CommandBehavior.SequentialAccess);
                 int ordinal;
                 while (sqlDataReader.Read())
                 {
                     ordinal = sqlDataReader.GetOrdinal("aspf_files");
 
-                    outStream = new FileStream(DownloadServicePackPath, FileMode.OpenOrCreate, FileAccess.Write);
-                    writer = new BinaryWriter(outStream);
+                    using FileStream outStream = new FileStream(DownloadServicePackPath, FileMode.OpenOrCreate, FileAccess.Write);
+                    using BinaryWriter writer = new BinaryWriter(outStream);
 
 
                     retval = 0;
@@ -177,12 +175,17 @@ namespace Calleria.ApplyDownloadServicePack
                     outStream.Close();
                 }
                 sqlDataReader.Close();
+                sqlCommand.Dispose();
 
                 writeLog("Completed Download " + (_hotSP ? "Hot" : "Auto") + " Service Pack From Database", true);
                 writeLog("Started Service Pack Extracting.....", false);
                 sevenZip.unZip(InstallPath + @"\Zip", DownloadServicePackPath, ExtractServicePackPath);
                 writeLog("Service Pack Extracted", true);
 
+                if (_hotSP == false && File.Exists(InstallPath + @"\ServicePackLog\ServicePack.suc"))
+                {
+                    File.Delete(InstallPath + @"\ServicePackLog\ServicePack.suc");
+                }
                 this.WindowState = FormWindowState.Minimized;
                 Process myProcess = new Process();
                 myProcess.StartInfo.FileName = ExtractServicePackPath + @"\Bin\Calleria.ServicePack.exe";
