@@ -16,25 +16,24 @@ namespace Calleria.ApplyDownloadServicePack
             String[] args = Environment.GetCommandLineArgs();
             if (args.Length > 1)
             {
-                if (args[1].ToString().Equals("downloadsp"))
+                if (args[1].Equals("downloadsp"))
                 {
                     Application.Run(new ApplyPatch());
                     return;
                 }
-                if (args[1].ToString().Equals("autosp"))
-                {
-                    int argcount = args.Length;
-                    if (argcount.Equals(4))
-                    {
-                        Application.Run(new AutoServicePackDownloadFromDB(args[2].ToString(), args[3].ToString(), false));
-                        return;
-                    }
-                }
-                if (args[1].ToString().Equals("hotsp"))
+                if (args[1].Equals("autosp"))
                 {
                     if (args.Length.Equals(4))
                     {
-                        Application.Run(new AutoServicePackDownloadFromDB(args[2].ToString(), args[3].ToString(), true));
+                        Application.Run(new AutoServicePackDownloadFromDB(args[2], args[3], false));
+                        return;
+                    }
+                }
+                if (args[1].Equals("hotsp"))
+                {
+                    if (args.Length.Equals(4))
+                    {
+                        Application.Run(new AutoServicePackDownloadFromDB(args[2], args[3], true));
                         return;
                     }
                 }
