@@ -82,8 +82,8 @@ namespace Calleria.ApplyDownloadServicePack
                 writeLog("Started Download " + (_hotSP ? "Hot" : "") + " Service Pack From Database", false);
                 int chunkSize = 100;
                 byte[] buffer = new byte[chunkSize];
-                long startIndex;
-                long retval = 0;
+                long bytesRead;
+                long startIndex = 0;
 
                 String DownloadServicePackPath = InstallPath + @"\autopatch.zip";
                 String ExtractServicePackPath = InstallPath +  @"\autopatch";
@@ -157,18 +157,18 @@ namespace Calleria.ApplyDownloadServicePack
                     using BinaryWriter writer = new BinaryWriter(outStream);
 
 
-                    retval = 0;
-                    startIndex = sqlDataReader.GetBytes(ordinal, retval, buffer, 0, chunkSize);
-                    while (startIndex == chunkSize)
+                    startIndex = 0;
+                    bytesRead = sqlDataReader.GetBytes(ordinal, startIndex, buffer, 0, chunkSize);
+                    while (bytesRead == chunkSize)
                     {
 
                         writer.Write(buffer);
                         writer.Flush();
-                        retval += chunkSize;
-                        startIndex = sqlDataReader.GetBytes(ordinal, retval, buffer, 0, chunkSize);
+                        startIndex += chunkSize;
+                        bytesRead = sqlDataReader.GetBytes(ordinal, startIndex, buffer, 0, chunkSize);
                     }
 
-                    writer.Write(buffer, 0, (int)startIndex);
+                    writer.Write(buffer, 0, (int)bytesRead);
 
                     writer.Flush();
                     writer.Close();
