@@ -102,7 +102,7 @@ namespace Calleria.ApplyDownloadServicePack
                 writeLog("Deleting Previouse " + (_hotSP ? "hotpatch" : "autopatch") + " folder", false);
                 try
                 {
-                    DelTree delTree = new DelTree(ExtractServicePackPath);
+                    new DelTree(ExtractServicePackPath);
                 }
                 catch (Exception ex)
                 {
